@@ -5,6 +5,7 @@ using System.Text;
 using Extensibility;
 using EnvDTE;
 using EnvDTE80;
+using Microsoft.VisualStudio.CommandBars;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
@@ -68,6 +69,31 @@ namespace Wrapi
 		}
 
         #region IDTExtensibility2 Members
+        /// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+        /// <param term='application'>Root object of the host application.</param>
+        /// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+        /// <param term='addInInst'>Object representing this Add-in.</param>
+        /// <param term='custom'>Array of parameters that are host application specific.</param>
+        /// <seealso class='IDTExtensibility2' />
+        public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref System.Array custom)
+        {
+            _ApplicationObject = (DTE2)application;
+            _AddInInstance = (AddIn)addInInst;
+            // The host names the command after the add-in's ProgID, "Wrapi.Connect.Wrapi", and
+            // puts it on the editor's context menu so a right-click on a variable reaches it.
+            if(connectMode == ext_ConnectMode.ext_cm_UISetup) {
+                object[] contextGUIDS = new object[] { };
+                Commands2 commands = (Commands2)_ApplicationObject.Commands;
+                try {
+                    Command command = commands.AddNamedCommand2(_AddInInstance, "Wrapi", "Wrapi", "Creates wrappers for the members of the variable's type", true, 59, ref contextGUIDS,
+                        (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled, (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+                    command.AddControl(((CommandBars)_ApplicationObject.CommandBars)["Code Window"], 1);
+                } catch(ArgumentException) {
+                    // The command already exists from an earlier setup.
+                }
+            }
+        }
+
         /// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
         /// <param term='disconnectMode'>Describes how the Add-in is being unloaded.</param>
         /// <param term='custom'>Array of parameters that are host application specific.</param>
@@ -1181,7 +1207,7 @@ namespace Wrapi
         private void CreateCodeVB(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeVariable variable) {
             String newLine = "\r\n";
             // Both default and private map to private here, not an empty string.
-            String[] accessStrings = { "", "Private", "Protected", "Public", "Internal" };
+            String[] accessStrings = { "Private", "Private", "Protected", "Public", "Internal" };
 
             if (_Form.SurroundWithRegion) {
                 code.Append("#Region \"Wrappings For " + variable.Name + '"');
@@ -1319,9 +1345,9 @@ namespace Wrapi
                         }
                         // A read-write property gets neither modifier. That matches the Get and
                         // Set blocks below, which are chosen from the same ReadWrite value.
-                        if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindWrite) {
+                        if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindWriteOnly) {
                             code.Append("WriteOnly ");
-                        } else if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindRead) {
+                        } else if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindReadOnly) {
                             code.Append("ReadOnly ");
                         }
                         code.Append("Property ");
@@ -1334,7 +1360,7 @@ namespace Wrapi
                         code.Append(property.Type.AsString);
                         code.Append(newLine);
                         try {                        
-                            if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindRead ||
+                            if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindReadOnly ||
                                property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindReadWrite) {
                                 code.Append("Get");
                                 code.Append(newLine);
@@ -1355,7 +1381,7 @@ namespace Wrapi
                                 code.Append("End Get");
                                 code.Append(newLine);
                             }                               
-                            if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindWrite ||
+                            if(property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindWriteOnly ||
                                 property.ReadWrite == vsCMPropertyKind.vsCMPropertyKindReadWrite) {
                                 code.Append("Set");
                                 code.Append("(ByVal Value As ");
