@@ -35,7 +35,7 @@ namespace WrapiHost
             List<CodeElement> adds = new List<CodeElement>();
             adds.Add(Function(s + "Add", vsCMAccessPublic, Void, new[] { Par("value", Int) }, attributes: new[] { Attribute("Obsolete", "\"Use Append\"") }, overloads: adds));
             adds.Add(Function(s + "Add", vsCMAccessPublic, Void, new[] { Par("text", Str) }, overloads: adds));
-            CodeElement handler = Delegate("ChangedHandler", Par("sender", vb ? "Object" : cpp ? "System::Object ^" : "object"), Par("e", cpp ? "System::EventArgs ^" : "EventArgs"));
+            CodeElement handler = Delegate(Par("sender", vb ? "Object" : cpp ? "System::Object ^" : "object"), Par("e", cpp ? "System::EventArgs ^" : "EventArgs"));
             List<CodeElement> members = new List<CodeElement> {
                 Function(s + (vb ? "New" : "Sample"), vsCMAccessPublic, Void),
                 Function(s + (vb ? "Finalize" : "~Sample"), vb ? vsCMAccessProtected : vsCMAccessPublic, Void),

@@ -14,7 +14,7 @@ namespace VisualStudio.Stubs
 
         /// <summary>A collection that foreach walks.</summary>
         public static CodeElements Elements(params CodeElement[] items) {
-            return Ide.Make<CodeElements>(new { Count = items.Length, GetEnumerator = Ide.Call(args => items.GetEnumerator()) });
+            return Ide.Make<CodeElements>(new { GetEnumerator = Ide.Call(args => items.GetEnumerator()) });
         }
 
         public static CodeTypeRef TypeRef(String asString, CodeType codeType = null, vsCMTypeRef typeKind = vsCMTypeRef.vsCMTypeRefCodeType, CodeTypeRef elementType = null) {
@@ -30,10 +30,8 @@ namespace VisualStudio.Stubs
             }, typeof(CodeType), face);
         }
 
-        public static CodeElement Delegate(String fullName, params CodeElement[] parameters) {
-            return Ide.Make<CodeElement>(new {
-                Name = NameOf(fullName), FullName = fullName, Kind = vsCMElement.vsCMElementDelegate, Parameters = Elements(parameters)
-            }, typeof(CodeType), typeof(CodeDelegate));
+        public static CodeElement Delegate(params CodeElement[] parameters) {
+            return Ide.Make<CodeElement>(new { Parameters = Elements(parameters) }, typeof(CodeType), typeof(CodeDelegate));
         }
 
         /// <summary>A function; overloads, filled by the caller, lists it and its siblings.</summary>
@@ -62,7 +60,7 @@ namespace VisualStudio.Stubs
             return Ide.Make<CodeElement>(new {
                 Name = NameOf(fullName), FullName = fullName, Kind = vsCMElement.vsCMElementEvent, Access = access, Type = type,
                 Attributes = Elements(), IsShared = isShared, OverrideKind = vsCMOverrideKind.vsCMOverrideKindNone, IsPropertyStyleEvent = false,
-                Adder = (CodeFunction)null, Remover = (CodeFunction)null, Thrower = (CodeFunction)null
+                Adder = (CodeFunction)null, Remover = (CodeFunction)null
             }, typeof(CodeEvent));
         }
 
@@ -80,7 +78,7 @@ namespace VisualStudio.Stubs
         }
 
         public static CodeElement Attribute(String name, String value) {
-            return Ide.Make<CodeElement>(new { Name = name, FullName = name, Kind = vsCMElement.vsCMElementAttribute, Value = value },
+            return Ide.Make<CodeElement>(new { Name = name, Kind = vsCMElement.vsCMElementAttribute, Value = value },
                                          typeof(CodeAttribute), typeof(CodeAttribute2));
         }
 

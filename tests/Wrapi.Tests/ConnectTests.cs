@@ -146,7 +146,7 @@ namespace Wrapi.Tests
         [Fact]
         public void VBWrappersUseSubsFunctionsAndCustomEvents() {
             vsCMParameterKind byVal = vsCMParameterKind.vsCMParameterKindIn;
-            CodeElement handler = Delegate("N.ChangedHandler", Parameter("sender", "Object", byVal), Parameter("e", "EventArgs", byVal));
+            CodeElement handler = Delegate(Parameter("sender", "Object", byVal), Parameter("e", "EventArgs", byVal));
             CodeElement widget = Type(vsCMElementClass, "N.Widget", new[] {
                 Function("N.Widget.New", vsCMAccessPublic, "Void"),
                 Function("N.Widget.Finalize", vsCMAccessProtected, "Void"),
