@@ -71,6 +71,7 @@ namespace GLib
 			{
 				// draw the image at the configured alignment
 				Rectangle r = this.ClientRectangle;
+				r.Width -= this.Padding.Horizontal;
 				int imageWidth = _Image.Width;
 				int imageHeight = _Image.Height;
 				int x = 0;
@@ -118,8 +119,8 @@ namespace GLib
 						y = r.Top + (r.Height - imageHeight);
 						break;
 				}
-				// Only the left padding is added, and for every alignment, so the image always
-				// shifts right by that amount; the vertical position ignores padding.
+				// The image keeps inside the left and right padding; the vertical position ignores
+				// padding.
 				x += this.Padding.Left;
 
 				e.Graphics.DrawImage(_Image, x, y);

@@ -270,18 +270,17 @@ namespace Wrapi
                                 }
 
                                 Dictionary<String, CodeElement> funcs = new Dictionary<string, CodeElement>();
-                                // Parameters are cast to CodeVariable here too. The code relies on
-                                // the element returned for a parameter also supporting that
-                                // interface.
-                                CodeVariable var = (CodeVariable)element;
+                                // A parameter does not support CodeVariable, so its type is read
+                                // through CodeParameter.
+                                CodeTypeRef varType = (element.Kind == vsCMElement.vsCMElementParameter) ? ((CodeParameter)element).Type : ((CodeVariable)element).Type;
       
                                 _Types.Clear();
                                 // CodeType is null for array and pointer types, so the element
                                 // type is used instead. For a T[] field, for example, the members
                                 // of T are listed.
-                                CodeType ct = var.Type.CodeType;
+                                CodeType ct = varType.CodeType;
                                 if (ct == null) {
-                                    ct = var.Type.ElementType.CodeType;
+                                    ct = varType.ElementType.CodeType;
                                 }
                                 // The dictionary is filled in depth-first order: the type's own
                                 // members, then its bases, then its interfaces. The first element
@@ -289,7 +288,9 @@ namespace Wrapi
                                 // with the same signature.
                                 FillTypeFunctions(funcs, (CodeElement)ct);
 
-                                _Form.VariableType = ct.Name;
+                                // A typedef or a primitive pointer has no code type, so its
+                                // type is shown as written.
+                                _Form.VariableType = (ct != null) ? ct.Name : varType.AsString;
                                     
                                 // Taken before the tree is built. It counts unique keys, that is,
                                 // names plus parameter type lists.
@@ -302,7 +303,7 @@ namespace Wrapi
                                 // untouched.
                                 if (_Form.ShowDialog() == DialogResult.OK) {
                                     // The scan result is discarded. Only the nodes checked in the
-                                    // dialog, keyed by FullName, go to the generator.
+                                    // dialog, keyed by their scan keys, go to the generator.
                                     funcs.Clear();
 
                                     LoadFromTreeNodes(funcs, _Form.Items);
@@ -315,19 +316,19 @@ namespace Wrapi
                                     switch (doc.ProjectItem.FileCodeModel.Language) {
                                         case "{B5E9BD34-6D3E-4B5D-925E-8A43B79820B4}":        // CSharp
                                             _TypeSeparator = ".";
-                                            CreateCodeCSharp(funcs, code, var);
+                                            CreateCodeCSharp(funcs, code, element);
                                             break;
                                         case "{B5E9BD36-6D3E-4B5D-925E-8A43B79820B4}":        // Managed C++
                                             _TypeSeparator = "::";
-                                            CreateCodeMC(funcs, code, var);
+                                            CreateCodeMC(funcs, code, element, varType);
                                             break;
                                         case "{B5E9BD33-6D3E-4B5D-925E-8A43B79820B4}":        // Visual Basic
                                             _TypeSeparator = ".";
-                                            CreateCodeVB(funcs, code, var);
+                                            CreateCodeVB(funcs, code, element);
                                             break;
                                         case "{B5E9BD32-6D3E-4B5D-925E-8A43B79820B4}":        // C++
                                             _TypeSeparator = "::";
-                                            CreateCodeVC(funcs, code, var);
+                                            CreateCodeVC(funcs, code, element, varType);
                                             break;
                                     }
 
@@ -548,10 +549,10 @@ namespace Wrapi
                             String typeName = t;
                             int separator = 0;
                             // Both separators are tried so that a name written with "::" is still
-                            // split in a "." language. After a "::" match the index is moved
-                            // forward one, so the Substring(+1) below skips both colons. For
-                            // example, "A::IFoo" gives "IFoo".
-                            if ((separator = t.LastIndexOf(_TypeSeparator)) > -1 || ((separator = t.LastIndexOf("::")) > -1 && (separator = separator + 1) > 0)) {
+                            // split in a "." language. After a match the index is moved to the
+                            // separator's last character, so the Substring(+1) below skips both
+                            // colons of a "::". For example, "A::IFoo" gives "IFoo".
+                            if ((separator = t.LastIndexOf(_TypeSeparator)) > -1 && (separator = separator + _TypeSeparator.Length - 1) > -1 || ((separator = t.LastIndexOf("::")) > -1 && (separator = separator + 1) > 0)) {
                                 typeName = t.Substring(separator + 1);
                             }
                             // The naming convention "I" followed by an uppercase letter, as in
@@ -710,10 +711,10 @@ namespace Wrapi
                     // Tag is cast explicitly and a failed cast is swallowed, so a node holding
                     // some other object is ignored while its children are still walked.
                     CodeElement func = (CodeElement)node.Tag;
-                    // Selected members are keyed by FullName, and the first checked node with a
-                    // given FullName is the one kept.
-                    if (node.Checked && func != null && !funcs.ContainsKey(func.FullName)) {
-                        funcs.Add(func.FullName, func);
+                    // Selected members are keyed by the node's scan key, so checked overloads,
+                    // which share a FullName, are all kept.
+                    if (node.Checked && func != null && !funcs.ContainsKey(node.Name)) {
+                        funcs.Add(node.Name, func);
                     }
                 } catch (InvalidCastException) {
                 }
@@ -758,7 +759,7 @@ namespace Wrapi
         /// Emits one wrapper per selected member, in dictionary order: attributes, signature, and a
         /// body forwarding to the variable, or to the owning type for static members.
         /// </summary>
-        private void CreateCodeCSharp(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeVariable variable) {
+        private void CreateCodeCSharp(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeElement variable) {
             String newLine = "\r\n";
             String[] accessStrings = { "", "private", "protected", "public", "internal" };
 
@@ -1200,11 +1201,11 @@ namespace Wrapi
         /// Managed C++ shares the native C++ generator, so it gets the same output, including the
         /// banner rules.
         /// </summary>
-        private void CreateCodeMC(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeVariable variable) {
-            CreateCodeVC(funcs, code, variable);
+        private void CreateCodeMC(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeElement variable, CodeTypeRef variableType) {
+            CreateCodeVC(funcs, code, variable, variableType);
         }
 
-        private void CreateCodeVB(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeVariable variable) {
+        private void CreateCodeVB(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeElement variable) {
             String newLine = "\r\n";
             // Both default and private map to private here, not an empty string.
             String[] accessStrings = { "Private", "Private", "Protected", "Public", "Internal" };
@@ -1544,6 +1545,7 @@ namespace Wrapi
                                             }
                                         }
                                     } catch(NotImplementedException) {
+                                    } catch(COMException) {
                                     }
                                 } else {
                                     code.Append("ByVal sender As Object, ByVal e As EventArgs");
@@ -1586,6 +1588,7 @@ namespace Wrapi
                                             }
                                         }
                                     } catch (NotImplementedException) {
+                                    } catch (COMException) {
                                     }
                                 } else {
                                     code.Append("sender, e");
@@ -1616,7 +1619,7 @@ namespace Wrapi
     	/// Emits only functions. Selected properties and events produce no C++ output. An access
     	/// label is written only when the access differs from the previous member's.
     	/// </summary>
-    	private void CreateCodeVC(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeVariable variable) {
+    	private void CreateCodeVC(Dictionary<String, CodeElement> funcs, StringBuilder code, CodeElement variable, CodeTypeRef variableType) {
             String newLine = "\r\n";
             // C++ has no default or internal keyword, so default maps to private and assembly
             // access maps to public.
@@ -1722,7 +1725,7 @@ namespace Wrapi
                             code.Append(variable.Name);
                             // The member access operator depends on the variable: "->" for a
                             // pointer variable, otherwise ".".
-                            if (variable.Type.TypeKind == vsCMTypeRef.vsCMTypeRefPointer) {
+                            if (variableType.TypeKind == vsCMTypeRef.vsCMTypeRefPointer) {
                                 code.Append("->");
                             } else {
                                 code.Append('.');

@@ -74,7 +74,7 @@ namespace VisualStudio.Stubs
 
         public static CodeElement Parameter(String name, CodeTypeRef type, vsCMParameterKind kind = vsCMParameterKind.vsCMParameterKindNone) {
             return Ide.Make<CodeElement>(new { Name = name, FullName = name, Kind = vsCMElement.vsCMElementParameter, Type = type, ParameterKind = kind },
-                                         typeof(CodeParameter), typeof(CodeParameter2), typeof(CodeVariable));
+                                         typeof(CodeParameter), typeof(CodeParameter2));
         }
 
         public static CodeElement Attribute(String name, String value) {

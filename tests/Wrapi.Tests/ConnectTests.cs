@@ -57,7 +57,11 @@ namespace Wrapi.Tests
             Application.Idle += idle;
             object varIn = null, varOut = null;
             bool handled = false;
-            _Connect.Exec(Command, vsCommandExecOption.vsCommandExecOptionDoDefault, ref varIn, ref varOut, ref handled);
+            try {
+                _Connect.Exec(Command, vsCommandExecOption.vsCommandExecOptionDoDefault, ref varIn, ref varOut, ref handled);
+            } finally {
+                Application.Idle -= idle;
+            }
             return Clipboard.GetText().Replace("\r\n", "\n");
         }
 
@@ -101,18 +105,20 @@ namespace Wrapi.Tests
             }, new[] { baseClass }, new[] { thing });
 
             int selected = 0;
-            Exec(CSharp, Field("N.Holder._widget", widget), form => {
+            String code = Exec(CSharp, Field("N.Holder._widget", widget), form => {
                 selected = form.SelectedCount;
-                form.Items["N.Widget"].Nodes["Run@string"].Checked = false;
+                form.Items["N.Widget"].Nodes["Size"].Checked = false;
                 Ok(form);
             });
 
             Assert.Equal(new[] { "N.Widget:class", "N.Base:class", "N.IThing:interface" }, _Form.Items.Cast<TreeNode>().Select(n => n.Text + ":" + n.ImageKey));
-            Assert.Equal(new[] { "Run( int ):methodpub+", "Run( string ):methodpub", "Hide(  ):methodpriv", "Size:proprpub+", "Stop(  ):methodpro", "Close(  ):methodpub+" },
+            Assert.Equal(new[] { "Run( int ):methodpub+", "Run( string ):methodpub+", "Hide(  ):methodpriv", "Size:proprpub", "Stop(  ):methodpro", "Close(  ):methodpub+" },
                          _Form.Items.Cast<TreeNode>().SelectMany(t => t.Nodes.Cast<TreeNode>()).Select(n => n.Text + ":" + n.ImageKey + (n.Checked ? "+" : "")));
             Assert.Equal("Wrappings for \"_widget\"", _Form.Header);
             Assert.Equal("Widget", _Form.VariableType);
             Assert.Equal(new[] { 6, 4, 4, 3, 1, 1 }, new[] { _Form.TotalCount, _Form.PublicsCount, selected, _Form.SelectedCount, _Form.BasesCount, _Form.InterfacesCount });
+            Assert.Contains("_widget.Run(n);", code);
+            Assert.Contains("_widget.Run(s);", code);
         }
 
         [Fact]
@@ -190,6 +196,7 @@ namespace Wrapi.Tests
                 blank + "/*" + new String(' ', 21) + "End Of Wrappings For _widget" + new String(' ', 21) + "*/\n" + stars, Exec(VC, field, Ok));
             Assert.StartsWith("public:\nvoid Run", Exec(VC, field, Ok));
             Assert.StartsWith(stars, Exec(MC, field, Ok));
+            Assert.Contains("widget->Run(n);", Exec(VC, Parameter("widget", ((CodeVariable)field).Type), Ok));
         }
 
         [Fact]
@@ -212,6 +219,10 @@ namespace Wrapi.Tests
 
             Assert.Equal("Point", _Form.VariableType);
             Assert.Equal(new[] { "N.Point:struct", "N.IShape:interface", "N.Item:class" }, _Form.Items.Cast<TreeNode>().Select(n => n.Text + ":" + n.ImageKey));
+
+            Exec(VC, Variable("N::Holder::_count", TypeRef("int *", null, vsCMTypeRef.vsCMTypeRefPointer, TypeRef("int"))), Ok);
+            Assert.Equal("int *", _Form.VariableType);
+            Assert.Equal(0, _Form.TotalCount);
         }
 
         [Fact]
@@ -220,16 +231,16 @@ namespace Wrapi.Tests
             using (Graphics g = Graphics.FromImage(image)) {
                 g.Clear(Color.Red);
             }
-            GLib.ImageGroupBox box = new GLib.ImageGroupBox { Size = new Size(100, 60), Image = image, Padding = new Padding(5, 0, 0, 0) };
+            GLib.ImageGroupBox box = new GLib.ImageGroupBox { Size = new Size(100, 60), Image = image, Padding = new Padding(5, 0, 5, 0) };
             Func<int, int, bool> red = (x, y) => {
                 Bitmap drawn = new Bitmap(100, 60);
                 box.DrawToBitmap(drawn, new Rectangle(0, 0, 100, 60));
                 return drawn.GetPixel(x, y).ToArgb() == Color.Red.ToArgb();
             };
 
-            Assert.True(red(95, 5) && !red(94, 5));
+            Assert.True(red(85, 5) && !red(84, 5) && !red(95, 5));
             box.ImageAlign = ContentAlignment.MiddleCenter;
-            Assert.True(red(50, 25) && !red(49, 25) && red(59, 34) && !red(59, 35));
+            Assert.True(red(45, 25) && !red(44, 25) && red(54, 34) && !red(54, 35));
         }
     }
 }
