@@ -1626,7 +1626,7 @@ namespace Wrapi
             String[] accessStrings = { "private", "private", "protected", "public", "public" };
             // Starts at Default, so the first function always gets a label even when its access
             // would print the same keyword.
-            vsCMAccess currAcess = vsCMAccess.vsCMAccessDefault;
+            vsCMAccess currAccess = vsCMAccess.vsCMAccessDefault;
 
             // Centres "Wrappings For <name>" in a 74-character banner line. For the name "count"
             // (5 characters): spaces = 51, left = 26, and spaces is then halved to 25. The line is
@@ -1659,11 +1659,11 @@ namespace Wrapi
                         CodeFunction2 function = (CodeFunction2)element;
                         // Functions come in dictionary order, not grouped by access, so the label
                         // can switch back and forth between members.
-                        if (currAcess != function.Access) {
+                        if (currAccess != function.Access) {
                             CreateVisibility(function.Access, accessStrings, code);
                             code.Append(':');
                             code.Append(newLine);
-                            currAcess = function.Access;
+                            currAccess = function.Access;
                         }
 
                         foreach (CodeElement elm in function.Attributes) {
